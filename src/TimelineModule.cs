@@ -616,11 +616,13 @@ namespace Da
                 // float. For example, before-floats of 5 and 3 give a positive value, so the first
                 // revision sorts after the second in an ascending sort.
                 case AnnotatedSyntheticEvent.AnnotatedStructureChanged properties:
+                {
                     // The second event must be the same case before its Item can be read as the
                     // same type; otherwise the pair ties.
                     if (revisionProps2.Event is AnnotatedSyntheticEvent.AnnotatedStructureChanged properties2)
                         return properties.Item.BeforeFloat.CompareTo(properties2.Item.BeforeFloat);
                     return 0;
+                }
                 case AnnotatedSyntheticEvent.AnnotatedCalendarReassigned properties:
                 {
                     if (revisionProps2.Event is AnnotatedSyntheticEvent.AnnotatedCalendarReassigned properties2)
@@ -698,9 +700,11 @@ namespace Da
                 // For example, after-floats of 2 and 7 give a negative value, so the first
                 // revision sorts first in an ascending sort.
                 case AnnotatedSyntheticEvent.AnnotatedStructureChanged properties:
+                {
                     if (revisionProps2.Event is AnnotatedSyntheticEvent.AnnotatedStructureChanged properties2)
                         return properties.Item.AfterFloat.CompareTo(properties2.Item.AfterFloat);
                     return 0;
+                }
                 case AnnotatedSyntheticEvent.AnnotatedCalendarReassigned properties:
                 {
                     if (revisionProps2.Event is AnnotatedSyntheticEvent.AnnotatedCalendarReassigned properties2)
