@@ -111,7 +111,7 @@ namespace Da
                         }
                         else
                         {
-                            int endNewAccumulatedProgress = actProgressInfo.eventProgressIntegerMin + dayMin;
+                            int endNewAccumulatedProgress = actProgressInfo.cumulativeWorkingMin + dayMin;
                             double evtWorkingMin = actProgressInfo.catchUpProductivity * endNewAccumulatedProgress;
                             actProgressInfo.cumulativeWorkingMin = endNewAccumulatedProgress;
                             int remDur = diff.sim.actMinWorkingTimeFromFinish.rawArrayUnsafe[kvp.Key];
