@@ -164,10 +164,20 @@ namespace Da
             int shared = 0;
             for (int i = 0, j = 0; i < ascendingA.Length && j < ascendingB.Length;)
             {
-                int order = ascendingA[i].CompareTo(ascendingB[j]);
-                shared += order == 0 ? 1 : 0;
-                i += order <= 0 ? 1 : 0;
-                j += order >= 0 ? 1 : 0;
+                if (ascendingA[i] < ascendingB[j])
+                {
+                    i++;
+                }
+                else if (ascendingA[i] > ascendingB[j])
+                {
+                    j++;
+                }
+                else
+                {
+                    shared++;
+                    i++;
+                    j++;
+                }
             }
 
             return (double)shared / (ascendingA.Length + ascendingB.Length - shared);

@@ -13,7 +13,8 @@ namespace Primavera
     internal sealed class XerTable
     {
         internal readonly string name;
-        internal readonly string[] fields;
+        // Set by the table's %F line.
+        internal string[] fields;
         internal readonly List<string[]> rows;
 
         internal XerTable(string name, string[] fields, List<string[]> rows)
@@ -106,7 +107,7 @@ namespace Primavera
                         return FSharpResult<XerDocument, string>.NewError($"line {lineNo}: %F outside a table");
                     }
 
-                    tables[tables.Count - 1] = table = new XerTable(table.name, line.Substring(3).Split('\t'), table.rows);
+                    table.fields = line.Substring(3).Split('\t');
                 }
                 else if (line.StartsWith("%R\t"))
                 {
