@@ -122,48 +122,53 @@ namespace Primavera
             var nameIndices = new Dictionary<string, int>();
             var tasks = new Dictionary<string, (string, int)>();
             var taskTable = document.tryGetTable("TASK");
-            foreach (var row in taskTable?.rows ?? new List<string[]>())
+            if (taskTable != null)
             {
-                string xerId = row[taskTable.fieldIndex("proj_id")];
-                if (activities.TryGetValue(xerId, out var projectActivities))
+                int[] taskColumns = Array.ConvertAll(new[] { "task_id", "proj_id", "task_code", "task_name", "restart_date", "reend_date" }, taskTable.fieldIndex);
+                foreach (var row in taskTable.rows)
                 {
-                    int actIdIndex = intern(activityIds, activityIdIndices, row[taskTable.fieldIndex("task_code")]);
-                    int nameIdx = intern(names, nameIndices, row[taskTable.fieldIndex("task_name")]);
-                    projectActivities.Add(new CatalogActivity2(actIdIndex, nameIdx,
-                        XerDate.parseMinutes(row[taskTable.fieldIndex("restart_date")]), XerDate.parseMinutes(row[taskTable.fieldIndex("reend_date")])));
-                    tasks[row[taskTable.fieldIndex("task_id")]] = (xerId, actIdIndex);
+                    if (activities.TryGetValue(row[taskColumns[1]], out var projectActivities))
+                    {
+                        int actIdIndex = intern(activityIds, activityIdIndices, row[taskColumns[2]]);
+                        int nameIdx = intern(names, nameIndices, row[taskColumns[3]]);
+                        projectActivities.Add(new CatalogActivity2(actIdIndex, nameIdx, XerDate.parseMinutes(row[taskColumns[4]]), XerDate.parseMinutes(row[taskColumns[5]])));
+                        tasks[row[taskColumns[0]]] = (row[taskColumns[1]], actIdIndex);
+                    }
                 }
             }
 
             var predTable = document.tryGetTable("TASKPRED");
-            foreach (var row in predTable?.rows ?? new List<string[]>())
+            if (predTable != null)
             {
-                // A link to a task the catalog doesn't hold can't be placed, and one inside a project isn't external.
-                if (!tasks.TryGetValue(row[predTable.fieldIndex("task_id")], out var succ)
-                    || !tasks.TryGetValue(row[predTable.fieldIndex("pred_task_id")], out var pred)
-                    || succ.Item1 == pred.Item1)
+                int[] predColumns = Array.ConvertAll(new[] { "task_id", "pred_task_id", "pred_type", "aref", "arls" }, predTable.fieldIndex);
+                foreach (var row in predTable.rows)
                 {
-                    continue;
-                }
+                    // A link to a task the catalog doesn't hold can't be placed, and one inside a project isn't external.
+                    if (!tasks.TryGetValue(row[predColumns[0]], out var succ) || !tasks.TryGetValue(row[predColumns[1]], out var pred) || succ.Item1 == pred.Item1)
+                    {
+                        continue;
+                    }
 
-                var relType = parseRelationshipType(row[predTable.fieldIndex("pred_type")]);
-                int relEarlyFinish = XerDate.parseMinutes(row[predTable.fieldIndex("aref")]);
-                int relLateStart = XerDate.parseMinutes(row[predTable.fieldIndex("arls")]);
-                externalsWith(externals[succ.Item1], pred.Item1).predRelationships.Add(
-                    new CatalogExternalRelationship(succ.Item2, pred.Item2, relType, relEarlyFinish, relLateStart));
-                externalsWith(externals[pred.Item1], succ.Item1).succRelationships.Add(
-                    new CatalogExternalRelationship(pred.Item2, succ.Item2, relType, relEarlyFinish, relLateStart));
+                    var relType = parseRelationshipType(row[predColumns[2]]);
+                    int relEarlyFinish = XerDate.parseMinutes(row[predColumns[3]]);
+                    int relLateStart = XerDate.parseMinutes(row[predColumns[4]]);
+                    externalsWith(externals[succ.Item1], pred.Item1).predRelationships.Add(
+                        new CatalogExternalRelationship(succ.Item2, pred.Item2, relType, relEarlyFinish, relLateStart));
+                    externalsWith(externals[pred.Item1], succ.Item1).succRelationships.Add(
+                        new CatalogExternalRelationship(pred.Item2, succ.Item2, relType, relEarlyFinish, relLateStart));
+                }
             }
 
             var projectTable = document.tryGetTable("PROJECT");
+            int[] projectColumns = Array.ConvertAll(new[] { "proj_id", "last_recalc_date", "plan_start_date" }, projectTable.fieldIndex);
             var projects = new List<CatalogProject2>();
             foreach (var row in projectTable.rows)
             {
-                string xerId = row[projectTable.fieldIndex("proj_id")];
+                string xerId = row[projectColumns[0]];
                 if (activities.ContainsKey(xerId))
                 {
-                    projects.Add(new CatalogProject2(xerId, XerDate.parse(row[projectTable.fieldIndex("last_recalc_date")]),
-                        XerDate.parse(row[projectTable.fieldIndex("plan_start_date")]), activities[xerId].ToArray(), externals[xerId].ToArray()));
+                    projects.Add(new CatalogProject2(xerId, XerDate.parse(row[projectColumns[1]]), XerDate.parse(row[projectColumns[2]]),
+                        activities[xerId].ToArray(), externals[xerId].ToArray()));
                 }
             }
 
