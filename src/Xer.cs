@@ -81,7 +81,7 @@ namespace Primavera
 
             if (lines.Length == 0 || !lines[0].StartsWith("ERMHDR"))
             {
-                return FSharpResult<XerDocument, string>.NewError($"line 1: the file doesn't start with ERMHDR");
+                return FSharpResult<XerDocument, string>.NewError("line 1: the file doesn't start with ERMHDR");
             }
 
             var tables = new List<XerTable>();

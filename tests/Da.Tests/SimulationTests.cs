@@ -46,13 +46,15 @@ namespace Da.Tests
 
         internal void Advance(int intervalFinish, bool isOutOfBandProgressTime, int[] starting = null, int[] finishing = null)
         {
+            starting ??= Array.Empty<int>();
+            finishing ??= Array.Empty<int>();
             Inputs.dataDate = intervalFinish;
-            foreach (int actIdx in starting ?? new int[0]) Inputs.activities.rawArrayUnsafe[actIdx].actualStart = intervalFinish;
-            foreach (int actIdx in finishing ?? new int[0]) Inputs.activities.rawArrayUnsafe[actIdx].rd = 0;
+            foreach (int actIdx in starting) Inputs.activities.rawArrayUnsafe[actIdx].actualStart = intervalFinish;
+            foreach (int actIdx in finishing) Inputs.activities.rawArrayUnsafe[actIdx].rd = 0;
             Simulation.AdvanceSimulationInterval(Parameters, Diff, Events, intervalFinish, Inputs, Buffers, Forward, NormalFinishes, MinRemaining,
                 LastFinishByCalendar, ProgressInfos, DailyTotal, DailyOutOfSequence,
                 FSharpFunc<ForwardPassOutput, int>.FromConverter(forward => forward.actRemEarlyFinishes.rawArrayUnsafe.Max()),
-                new List<int>(starting ?? new int[0]), new List<int>(finishing ?? new int[0]), new HashSet<(int, int)>(), new HashSet<(int, int)>(),
+                new List<int>(starting), new List<int>(finishing), new HashSet<(int, int)>(), new HashSet<(int, int)>(),
                 new List<EarlyActual>(), new List<OutOfBandActivityProgress>(), Instants, DrivingPaths, DrivingPathsSequence, new List<(int, int, bool)>(),
                 BackwardA, BackwardB, MaxProjectFinish, TargetFinish, CurrDrivingPaths, CurrDrivingPathsFirstEvtIdx, intervalFinish, isOutOfBandProgressTime);
         }
