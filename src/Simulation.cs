@@ -72,13 +72,10 @@ namespace Da
 
                     if (dayMin > 0)
                     {
-                        var activities = scheduleInputs.activities;
-                        int actIdx = kvp.Key;
-
                         // actInput is changed below and seen by the next Engine.schedule, so
                         // reading it here gives the remaining duration from before today's
                         // progress.
-                        var actInput = activities.rawArrayUnsafe[actIdx];
+                        var actInput = scheduleInputs.activities.rawArrayUnsafe[kvp.Key];
 
                         int actOngoingProgressMin =
                             actDailyOutOfSequenceProgress.TryGetValue(kvp.Key, out var ongoingProgress) ? ongoingProgress : 0;
@@ -114,13 +111,13 @@ namespace Da
                             int endNewAccumulatedProgress = actProgressInfo.cumulativeWorkingMin + dayMin;
                             double evtWorkingMin = actProgressInfo.catchUpProductivity * endNewAccumulatedProgress;
                             actProgressInfo.cumulativeWorkingMin = endNewAccumulatedProgress;
-                            int remDur = diff.sim.actMinWorkingTimeFromFinish.rawArrayUnsafe[kvp.Key];
+                            int minRD = diff.sim.actMinWorkingTimeFromFinish.rawArrayUnsafe[kvp.Key];
 
                             // Once the interval reaches the stored start interval finish, the
                             // remaining duration drops straight to the minimum kept from finish.
                             if (intervalFinish >= actProgressInfo.startIntervalFinish)
                             {
-                                newRD = remDur;
+                                newRD = minRD;
                             }
                             else
                             {
@@ -129,8 +126,8 @@ namespace Da
                                 // catchUpProductivity. For example, 600.0 - 1.5 * 200 = 300. The
                                 // result is rounded and never drops below the minimum duration
                                 // from finish.
-                                int increasedRD = (int)Math.Round(actProgressInfo.boundaryProgressInDurFloat - evtWorkingMin);
-                                newRD = increasedRD < remDur ? remDur : increasedRD;
+                                int catchUpRD = (int)Math.Round(actProgressInfo.boundaryProgressInDurFloat - evtWorkingMin);
+                                newRD = catchUpRD < minRD ? minRD : catchUpRD;
                             }
                         }
 
@@ -182,7 +179,7 @@ namespace Da
                 earlyActuals.Clear();
                 outOfBandProgresses.Clear();
 
-                foreach (var (actIdx, intervalStart) in startingEarlyActivities)
+                foreach (var (actIdx, actualStart) in startingEarlyActivities)
                 {
                     var activity = scheduleInputs.activities.rawArrayUnsafe[actIdx];
                     // Type 2 in the low three bits is skipped for starts, and type 1 is skipped
@@ -238,17 +235,16 @@ namespace Da
                             }
                         }
 
-                        var calendars = scheduleInputs.calendars;
-                        ProcessedCalendar actCalendar = calendars.rawArrayUnsafe[activity.calendarId];
+                        ProcessedCalendar actCalendar = scheduleInputs.calendars.rawArrayUnsafe[activity.calendarId];
                         // The stall is the working minutes on the activity's own calendar between
                         // when it really happened and the interval finish.
-                        int totalStall = actCalendar.GetWorkingMinutesBetweenUnsafe(intervalFinish, intervalStart);
+                        int totalStall = actCalendar.GetWorkingMinutesBetweenUnsafe(intervalFinish, actualStart);
 
-                        earlyActuals.Add(new EarlyActual(actIdx, intervalStart, totalStall, true, false, actTotalStalled));
+                        earlyActuals.Add(new EarlyActual(actIdx, actualStart, totalStall, true, false, actTotalStalled));
                     }
                 }
 
-                foreach (var (actIdx, intervalFinish_a) in finishingEarlyActivities)
+                foreach (var (actIdx, actualFinish) in finishingEarlyActivities)
                 {
                     var activity = scheduleInputs.activities.rawArrayUnsafe[actIdx];
                     if ((activity.predsOffset_activityType & 7) != 1)
@@ -257,13 +253,12 @@ namespace Da
                             targetFinish < currTargetFinish.contents
                             && (backwardPassOutputA.contents.actWeakCriticality.rawArrayUnsafe[actIdx].data & 2) == 2;
 
-                        var calendars = scheduleInputs.calendars;
-                        ProcessedCalendar actCalendar = calendars.rawArrayUnsafe[activity.calendarId];
-                        int totalStall = actCalendar.GetWorkingMinutesBetweenUnsafe(intervalFinish, intervalFinish_a);
+                        ProcessedCalendar actCalendar = scheduleInputs.calendars.rawArrayUnsafe[activity.calendarId];
+                        int totalStall = actCalendar.GetWorkingMinutesBetweenUnsafe(intervalFinish, actualFinish);
 
                         // A finish counts only while the activity is still in
                         // actMinRemainingBeforeStall, which is removed further down.
-                        earlyActuals.Add(new EarlyActual(actIdx, intervalFinish_a, totalStall, false, !actMinRemainingBeforeStall.ContainsKey(actIdx), actTotalStalled));
+                        earlyActuals.Add(new EarlyActual(actIdx, actualFinish, totalStall, false, !actMinRemainingBeforeStall.ContainsKey(actIdx), actTotalStalled));
                     }
                 }
 
@@ -280,12 +275,10 @@ namespace Da
                 {
                     // A recovery event is logged only when at least one early actual or progress
                     // amount was recorded.
-                    int normalDrivingPathsSpan = intervalFinish;
-
                     var evt = new SimulationEvent(
                         events.Count,
                         intervalFinish,
-                        normalDrivingPathsSpan,
+                        normalDrivingPathsSpan: intervalFinish,
                         targetFinish - currTargetFinish.contents,
                         SimulationEventDetail.NewRecovery(new RecoveryDetails(
                             outOfBandProgresses.Count == 0 ? Array.Empty<OutOfBandActivityProgress>() : outOfBandProgresses.ToArray(),
@@ -303,26 +296,24 @@ namespace Da
                     {
                         int[] newDrivingPaths = getDrivingPaths(scheduleInputs, backwardPassOutputB.contents);
 
-                        int drivingPathsIdxIn_drivingPaths;
+                        int drivingPathsIdx;
                         // Equivalent path sets reuse their stored index instead of being appended
                         // again.
                         var cachedIdx = tryGetCachedDrivingPathsId(drivingPaths, newDrivingPaths, scheduleInputs);
                         if (cachedIdx.IsSome)
                         {
-                            drivingPathsIdxIn_drivingPaths = cachedIdx.Value;
+                            drivingPathsIdx = cachedIdx.Value;
                         }
                         else
                         {
-                            drivingPathsIdxIn_drivingPaths = drivingPaths.Count;
+                            drivingPathsIdx = drivingPaths.Count;
                             drivingPaths.Add(newDrivingPaths);
                         }
 
-                        var newDrivingPathsSpan =
-                            createDrivingPathsInterval(currDrivingPaths.contents, currDrivingPathsFirstEvtIdx.contents, evt.simEvtIdx - 1);
+                        drivingPathsSequence.Add(
+                            createDrivingPathsInterval(currDrivingPaths.contents, currDrivingPathsFirstEvtIdx.contents, evt.simEvtIdx - 1));
 
-                        drivingPathsSequence.Add(newDrivingPathsSpan);
-
-                        currDrivingPaths.contents = drivingPathsIdxIn_drivingPaths;
+                        currDrivingPaths.contents = drivingPathsIdx;
                         currDrivingPathsFirstEvtIdx.contents = evt.simEvtIdx;
                     }
                 }
