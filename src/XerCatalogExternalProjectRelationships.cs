@@ -120,14 +120,6 @@ namespace Da
             }
         }
 
-        internal static class DataDateAccessor
-        {
-            internal static DateTime Invoke(PoolProject proj)
-            {
-                return proj.DataDate;
-            }
-        }
-
         internal sealed class NegatedSimilaritySelector : FSharpFunc<(int, double), double>
         {
             internal static readonly NegatedSimilaritySelector Instance = new NegatedSimilaritySelector();
@@ -188,20 +180,6 @@ namespace Da
             public override (DateTime, double) Invoke(PoolProject p)
             {
                 return (p.DataDate, p.SuccessorSimilarity);
-            }
-        }
-
-        internal sealed class ProjectDataDateSelector : FSharpFunc<PoolProject, DateTime>
-        {
-            internal static readonly ProjectDataDateSelector Instance = new ProjectDataDateSelector();
-
-            internal ProjectDataDateSelector()
-            {
-            }
-
-            public override DateTime Invoke(PoolProject p)
-            {
-                return p.DataDate;
             }
         }
     }
